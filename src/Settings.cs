@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Windows.Forms;
 
 namespace TalneDex
 {
@@ -9,7 +8,7 @@ namespace TalneDex
     internal static class Settings
     {
         // o launcher fica na pasta do jogo
-        public static readonly string Dir = Path.GetDirectoryName(Application.ExecutablePath);
+        public static readonly string Dir = Path.GetDirectoryName(typeof(Settings).Assembly.Location);
         static readonly string IniFile = Path.Combine(Dir, "launcher.ini");
         static readonly Dictionary<string, string> Values = Load();
 

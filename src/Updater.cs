@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Security.Cryptography;
-using System.Windows.Forms;
 
 namespace TalneDex
 {
@@ -31,7 +30,7 @@ namespace TalneDex
                     byte[] data = web.DownloadData(Settings.SiteUrl + "/update/" + stale[i]);
                     string file = Path.GetFullPath(Path.Combine(Settings.Dir, stale[i]));
                     // o launcher em uso não pode ser sobrescrito, só movido para .old
-                    if (string.Equals(file, Application.ExecutablePath, StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(file, typeof(Updater).Assembly.Location, StringComparison.OrdinalIgnoreCase))
                     {
                         File.Delete(file + ".old");
                         File.Move(file, file + ".old");
