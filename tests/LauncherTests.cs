@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -222,7 +221,9 @@ namespace TalneDex.Tests
                 Process upscaler = Upscaler.Start("1");
                 WaitFor(() => File.Exists(seen) && File.ReadAllText(seen).Length > 0);
                 Assert.Equal("1", File.ReadAllText(seen).Trim());
-                Assert.True(Task.Run(() => Upscaler.Stop(upscaler)).Wait(10000));
+                var stop = new Thread(() => Upscaler.Stop(upscaler));
+                stop.Start();
+                Assert.True(stop.Join(10000));
                 Assert.True(upscaler.HasExited);
             }
             finally
