@@ -190,20 +190,25 @@ namespace TalneDex
                 // The final outcome is also applied on the UI thread. A true result from
                 // Updater.Run means the launcher has to restart: a new instance is started and
                 // this one closes before the Start button is ever enabled. A failed update still
-                // enables Start, so updating is a recommendation, not a requirement.
-                BeginInvoke((Action)delegate
+                // enables Start, so updating is a recommendation, not a requirement. A window
+                // closed before the check ends has no handle to post to, and the outcome is dropped.
+                try
                 {
-                    if (restart)
+                    BeginInvoke((Action)delegate
                     {
-                        Process.Start(Application.ExecutablePath);
-                        Close();
-                        return;
-                    }
-                    if (!ok) status.Text = message + " Você ainda pode jogar.";
-                    bar.Value = 100;
-                    updateDone = true;
-                    startBtn.Enabled = true;
-                });
+                        if (restart)
+                        {
+                            Process.Start(Application.ExecutablePath);
+                            Close();
+                            return;
+                        }
+                        if (!ok) status.Text = message + " Você ainda pode jogar.";
+                        bar.Value = 100;
+                        updateDone = true;
+                        startBtn.Enabled = true;
+                    });
+                }
+                catch (InvalidOperationException) { }
             }) { IsBackground = true }.Start();
         }
 
