@@ -338,7 +338,8 @@ namespace TalneDex
                 for (int i = 0; i < Upscaler.Modes.Length; i++)
                     if (Upscaler.Modes[i][0] == Settings.DisplayMode) display.SelectedIndex = i;
 
-                var verifyBtn = new Button { Text = "Verificar arquivos do jogo", Bounds = new Rectangle(16, 68, 228, 26) };
+                // Verify is offered only when no check is running, so two updates never overlap.
+                var verifyBtn = new Button { Text = "Verificar arquivos do jogo", Bounds = new Rectangle(16, 68, 228, 26), Enabled = updateDone };
                 verifyBtn.Click += delegate
                 {
                     // Verifying closes the dialog first and then restarts the update. StartUpdate

@@ -183,6 +183,20 @@ namespace TalneDex.Tests
         {
             Settings.RememberId = true;
             Settings.Set("LastID", "jogador");
+            // durante a verificação inicial não dá para verificar de novo
+            bool verifyWhileUpdating = true;
+            using (var form = new LauncherForm())
+            {
+                form.Show();
+                form.BeginInvoke((Action)delegate
+                {
+                    Form dlg = Application.OpenForms.Cast<Form>().Single(f => f.Text == "Opções");
+                    verifyWhileUpdating = Find<Button>(dlg, b => b.Text == "Verificar arquivos do jogo").Enabled;
+                    dlg.Close();
+                });
+                Find<Button>(form, b => b.Text == "Opções").PerformClick();
+            }
+            Assert.False(verifyWhileUpdating);
             using (var form = ShowUpdated())
             {
                 form.BeginInvoke((Action)delegate
