@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -7,7 +6,6 @@ using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
-using WinForms = System.Windows.Forms;
 
 namespace TalneDex
 {
@@ -327,9 +325,9 @@ namespace TalneDex
                 dlg.ClientSize = new Size(260, 176);
                 dlg.Font = Font;
 
-                var remember = new WinForms.CheckBox { Text = "Lembrar meu ID", Checked = Settings.RememberId, Bounds = new Rectangle(16, 14, 220, 20) };
+                var remember = new CheckBox { Text = "Lembrar meu ID", Checked = Settings.RememberId, Bounds = new Rectangle(16, 14, 220, 20) };
                 var dispLabel = new Label { Text = "Tela:", Bounds = new Rectangle(16, 41, 40, 18) };
-                var display = new WinForms.ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Bounds = new Rectangle(58, 38, 186, 22) };
+                var display = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Bounds = new Rectangle(58, 38, 186, 22) };
                 foreach (var m in Upscaler.Modes) display.Items.Add(m[1]);
                 // Index 3 is the fallback selection for when the saved DisplayMode matches none of
                 // the Modes entries. This assumes Modes has at least four entries. Each entry
