@@ -87,7 +87,7 @@ namespace TalneDex
             // thread have a window handle to post to.
             Shown += delegate
             {
-                (idBox.Text.Length > 0 ? (Control)pwBox : idBox).Focus();
+                (idBox.Text.Length > 0 ? pwBox : idBox).Focus();
                 StartUpdate();
             };
 
