@@ -235,13 +235,12 @@ namespace TalneDex
             try
             {
                 // valida no site; com o site fora do ar a entrada segue offline
-                LoginResult result;
                 // Only a WebException falls through to the offline start. Any other exception from
                 // Validate leaves this handler after the finally block re-enables Start, and the
                 // game is not launched.
                 try
                 {
-                    result = Game.Validate(login, pass);
+                    LoginResult result = Game.Validate(login, pass);
                     if (!result.ok)
                     {
                         status.Text = result.error;
